@@ -9,6 +9,7 @@ using System.Runtime.ConstrainedExecution;
 using System.Runtime.InteropServices;
 using System.Security;
 using System.Threading;
+using PFAPI_EH = pfapinet.PFAPI_EH;
 
 internal unsafe static partial class Module1
 {
@@ -712,12 +713,12 @@ internal unsafe static partial class Module1
 
     internal static _NF_STATUS OnTcpPostReceive(EventHandlerInternal* @this, ulong id, sbyte* buf, int len)
     {
-        return PFAPI_EH.tcpPostReceive(id, buf, len);
+        return (_NF_STATUS)PFAPI_EH.tcpPostReceive(id, buf, len);
     }
 
     internal static _NF_STATUS OnTcpPostSend(EventHandlerInternal* @this, ulong id, sbyte* buf, int len)
     {
-        return PFAPI_EH.tcpPostSend(id, buf, len);
+        return (_NF_STATUS)PFAPI_EH.tcpPostSend(id, buf, len);
     }
 
     /// <summary>
@@ -725,7 +726,7 @@ internal unsafe static partial class Module1
     /// </summary>
     internal static _NF_STATUS OnTcpSetConnectionState(EventHandlerInternal* @this, ulong id, int suspended)
     {
-        return PFAPI_EH.tcpSetConnectionState(id, suspended);
+        return (_NF_STATUS)PFAPI_EH.tcpSetConnectionState(id, suspended);
     }
 
     /// <summary>
@@ -734,17 +735,17 @@ internal unsafe static partial class Module1
     /// </summary>
     internal static _NF_STATUS OnUdpPostReceive(EventHandlerInternal* @this, ulong id, byte* remoteAddress, sbyte* buf, int len)
     {
-        return PFAPI_EH.udpPostReceive(id, remoteAddress, buf, len);
+        return (_NF_STATUS)PFAPI_EH.udpPostReceive(id, remoteAddress, buf, len);
     }
 
     internal static _NF_STATUS OnUdpPostSend(EventHandlerInternal* @this, ulong id, byte* remoteAddress, sbyte* buf, int len)
     {
-        return PFAPI_EH.udpPostSend(id, remoteAddress, buf, len);
+        return (_NF_STATUS)PFAPI_EH.udpPostSend(id, remoteAddress, buf, len);
     }
 
     internal static _NF_STATUS OnUdpSetConnectionState(EventHandlerInternal* @this, ulong id, int suspended)
     {
-        return PFAPI_EH.udpSetConnectionState(id, suspended);
+        return (_NF_STATUS)PFAPI_EH.udpSetConnectionState(id, suspended);
     }
 
     internal static void ReleaseBuffer(BufferHolder* @this)

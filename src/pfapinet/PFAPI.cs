@@ -37,6 +37,16 @@ namespace pfapinet
             m_pHandler.threadEnd();
         }
         
+        public static unsafe void tcpConnectRequest(UInt64 id, nfapi._NF_TCP_CONN_INFO* pConnInfo)
+        {
+            // The handler may refuse the connection, so its filtering flag goes back to the native
+            // structure.
+            NF_TCP_CONN_INFO cci = new NF_TCP_CONN_INFO();
+            PFAPI.convertTcpConn(cci, pConnInfo);
+            m_pHandler.tcpConnectRequest(id, cci);
+            pConnInfo->filteringFlag = cci.filteringFlag;
+        }
+
         public static unsafe void tcpConnected(UInt64 id, nfapi._NF_TCP_CONN_INFO* pConnInfo)
         {
             // A new managed connection info object is built for each event and filled from the
@@ -63,6 +73,18 @@ namespace pfapinet
             m_pHandler.udpCreated(id, cci);
         }
         
+        public static unsafe void udpConnectRequest(UInt64 id, nfapi._NF_UDP_CONN_REQUEST* pConnReq)
+        {
+            NF_UDP_CONN_REQUEST ccr = new NF_UDP_CONN_REQUEST();
+            ccr.filteringFlag = pConnReq->filteringFlag;
+            ccr.processId = pConnReq->processId;
+            ccr.ip_family = pConnReq->ip_family;
+            ccr.localAddress = PFAPI.convertAddress(pConnReq->localAddress);
+            ccr.remoteAddress = PFAPI.convertAddress(pConnReq->remoteAddress);
+            m_pHandler.udpConnectRequest(id, ccr);
+            pConnReq->filteringFlag = ccr.filteringFlag;
+        }
+
         public static unsafe void udpClosed(UInt64 id, nfapi._NF_UDP_CONN_INFO* pConnInfo)
         {
             NF_UDP_CONN_INFO cci = new NF_UDP_CONN_INFO();
@@ -113,6 +135,16 @@ namespace pfapinet
             return m_pHandler.tcpSetConnectionState(id, suspended);
         }    
                 
+        public static unsafe NF_STATUS udpPostSend(UInt64 id, byte* remoteAddress, sbyte* buf, int len)
+        {
+            return m_pHandler.udpPostSend(id, PFAPI.convertAddress(remoteAddress), (byte*)buf, len);
+        }
+
+        public static unsafe NF_STATUS udpPostReceive(UInt64 id, byte* remoteAddress, sbyte* buf, int len)
+        {
+            return m_pHandler.udpPostReceive(id, PFAPI.convertAddress(remoteAddress), (byte*)buf, len);
+        }
+
         public static NF_STATUS udpSetConnectionState(UInt64 id, int suspended)
         {
             return m_pHandler.udpSetConnectionState(id, suspended);
@@ -136,6 +168,41 @@ namespace pfapinet
         unsafe public ProtocolFilters.PFStream* getBaseObject()
         {
             return m_pStream;
+        }
+
+        unsafe public UInt64 seek(UInt64 offset, Int32 origin)
+        {
+            return m_pStream->seek(offset, origin);
+        }
+
+        unsafe public UInt32 read(Byte* buffer, UInt32 size)
+        {
+            return m_pStream->read(buffer, size);
+        }
+
+        unsafe public UInt32 write(Byte* buffer, UInt32 size)
+        {
+            return m_pStream->write(buffer, size);
+        }
+
+        unsafe public UInt64 size()
+        {
+            return m_pStream->size();
+        }
+
+        unsafe public UInt64 copyTo(PFStream pStream)
+        {
+            return m_pStream->copyTo(((PFStreamImpl)pStream).getBaseObject());
+        }
+
+        unsafe public UInt64 setEndOfStream()
+        {
+            return m_pStream->setEndOfStream();
+        }
+
+        unsafe public void reset()
+        {
+            m_pStream->reset();
         }
     };
 
@@ -270,6 +337,43 @@ namespace pfapinet
     /// </summary>
     public class PFAPI
     {
+        /// Initializes the library with the handler of its events. Must be called before all other API functions.
+        /// <param name="pHandler">Instance of a pfapinet.PFEvents derived class.</param>
+        /// <returns>True on success and false on failure.</returns>
+        /// \sa pf_free()
+        static public unsafe bool pf_init(PFEvents pHandler)
+        {
+            // The handler is assigned before the engine gets the native table, so every callback
+            // finds it.
+            PFAPI_EH.m_pHandler = pHandler;
+            return (ProtocolFilters.ProtocolFilters.pf_init(&EventHandlerInternal.get()->events) != 0);
+        }
+
+        internal static unsafe Byte[] convertAddress(Byte* address)
+        {
+            Byte[] result = new Byte[NFAPI.NF_MAX_ADDRESS_LENGTH];
+            for (int i = 0; i < result.Length; i++)
+                result[i] = address[i];
+            return result;
+        }
+
+        internal static unsafe void convertTcpConn(NF_TCP_CONN_INFO cci, nfapi._NF_TCP_CONN_INFO* pConnInfo)
+        {
+            cci.filteringFlag = pConnInfo->filteringFlag;
+            cci.processId = pConnInfo->processId;
+            cci.direction = pConnInfo->direction;
+            cci.ip_family = pConnInfo->ip_family;
+            cci.localAddress = convertAddress(pConnInfo->localAddress);
+            cci.remoteAddress = convertAddress(pConnInfo->remoteAddress);
+        }
+
+        internal static unsafe void convertUdpConn(NF_UDP_CONN_INFO cci, nfapi._NF_UDP_CONN_INFO* pConnInfo)
+        {
+            cci.processId = pConnInfo->processId;
+            cci.ip_family = pConnInfo->ip_family;
+            cci.localAddress = convertAddress(pConnInfo->localAddress);
+        }
+
         /// Frees NFAPI internally allocated resources. Must be called after all other API functions.
         static public void pf_free()
         {

@@ -1,0 +1,83 @@
+// Stand-in for the C++ runtime's startup support and library types that the original mixed-mode
+// image linked in. There is no native image behind this build, so the startup steps have nothing
+// to act on: the opaque types are empty, flags and counters are plain fields, and the steps do
+// nothing. It only lets Module1 compile and load; no job of the library runs through it.
+using b;
+
+namespace b
+{
+   internal static class Progress
+   {
+      internal enum State { Uninitialized }
+   }
+
+   internal struct LanguageSupport { }
+   internal struct NativeHandleBlock { }
+   internal struct RuntimeHandle { }
+   internal struct ThisModule { }
+}
+
+namespace std
+{
+   internal struct NativeValue { }
+   internal struct StdIterator { }
+   internal struct exception { }
+   internal struct logic_error { }
+   internal struct StringHolder { }
+   internal struct WideStringHolder { }
+   internal struct BufferHolder { }
+   internal struct StdVector { }
+   internal struct VectorIterator { }
+   internal struct TrivialHandle { }
+   internal struct NodeAllocatorBase { }
+   internal struct TreeHeader { }
+   internal struct TreeNodeAllocator { }
+
+   internal static class NodeAllocator
+   {
+      internal struct _Node { }
+   }
+
+   internal static class MapNodeTraits
+   {
+      internal struct _Node { }
+   }
+}
+
+internal enum __enative_startup_state { __uninitialized }
+
+internal struct _EXCEPTION_POINTERS { }
+internal struct _s__ThrowInfo { }
+
+internal unsafe static partial class Module1
+{
+   internal static uint __native_dllmain_reason = uint.MaxValue;
+   internal static uint __native_vcclrit_reason = uint.MaxValue;
+   internal static __enative_startup_state __native_startup_state;
+
+   internal static bool bv;
+   internal static bool bx;
+   internal static bool cc;
+   internal static int bz;
+   internal static delegate*<void>* cj;
+   internal static delegate*<void>* ck;
+   internal static uint ci;
+
+   static bool atExitInitialized;
+
+   // No per-process or native part is linked in.
+   internal static bool fc() { return false; }
+   internal static bool fd() { return false; }
+
+   internal static void ff() { }
+   internal static void ft(LanguageSupport* p) { }
+   internal static void fw() { }
+   internal static void _app_exit_callback() { }
+   internal static void _exit_callback() { }
+   internal static int _atexit_m_appdomain(delegate*<void> func) { return 0; }
+   internal static void gk() { }
+   internal static void iq(std.BufferHolder* @this) { }
+
+   internal static void gh() { atExitInitialized = true; }
+   internal static bool gi() { return atExitInitialized; }
+}
