@@ -100,7 +100,7 @@ namespace pfapinet
             m_pHandler.dataAvailable(id, obj);
             // This line is reached only when the handler returns normally. Calling free() here
             // also means Dispose or the finalizer may later call free() a second time on the same
-            // wrapper.
+            // wrapper; free() forgets the native object, so that second call does nothing.
             obj.free();
         }
         
