@@ -375,9 +375,9 @@ namespace ProtocolFilters
          s_connections.TryGetValue(id, out c);
          if (c != null && c.blocked)
             return;
-         Direction d = c == null ? null : outgoing ? c.outgoing : c.incoming;
-         Filter covering = c == null ? null : c.filters.Find(f => (f.flags & (outgoing ? FF_DONT_FILTER_OUT : FF_DONT_FILTER_IN)) == 0);
-         if (covering == null || d.bypass)
+         bool covered = c != null && c.filters.Exists(f => (f.flags & (outgoing ? FF_DONT_FILTER_OUT : FF_DONT_FILTER_IN)) == 0);
+         Direction d = covered ? (outgoing ? c.outgoing : c.incoming) : null;
+         if (!covered || d.bypass)
          {
             post(id, outgoing, buf, len);
             return;

@@ -77,22 +77,15 @@ public unsafe class EventTests : IDisposable
     static string text(PFObject o)
     {
         PFStream s = o.getStream(0);
-        byte[] b = new byte[s.size()];
         s.seek(0, 0);
-        fixed (byte* p = b)
-            s.read(p, (uint)b.Length);
-        return Encoding.ASCII.GetString(b);
+        return ObjectTests.read(s, (uint)s.size());
     }
 
     static PFObject make(PF_ObjectType type, params string[] parts)
     {
         PFObject o = PFObject.create(type, parts.Length);
         for (int i = 0; i < parts.Length; i++)
-        {
-            byte[] b = Encoding.ASCII.GetBytes(parts[i]);
-            fixed (byte* p = b)
-                o.getStream(i).write(p, (uint)b.Length);
-        }
+            ObjectTests.write(o.getStream(i), parts[i]);
         return o;
     }
 

@@ -7,14 +7,14 @@ using Xunit;
 
 public unsafe class ObjectTests
 {
-    static void write(PFStream s, string text)
+    internal static void write(PFStream s, string text)
     {
         byte[] b = Encoding.ASCII.GetBytes(text);
         fixed (byte* p = b)
             Assert.Equal((uint)b.Length, s.write(p, (uint)b.Length));
     }
 
-    static string read(PFStream s, uint max)
+    internal static string read(PFStream s, uint max)
     {
         byte[] b = new byte[max];
         fixed (byte* p = b)
