@@ -165,10 +165,10 @@ internal unsafe static partial class Module1
     [return: MarshalAs(UnmanagedType.U1)]
     public extern static bool AreEqual(std.NativeValue* x, std.NativeValue* y);
 
-    [DllImport(@"C:\Windows\system32\KERNEL32.dll", CallingConvention = CallingConvention.Cdecl, EntryPoint = "FormatMessageW", SetLastError = true), MethodImpl(MethodImplOptions.Unmanaged), SuppressUnmanagedCodeSecurity]
-    public extern static int FormatSystemMessage(uint code, char* err, int size);
+    [DllImport(@"C:\Windows\system32\KERNEL32.dll", CallingConvention = CallingConvention.StdCall, EntryPoint = "FormatMessageW", SetLastError = true), MethodImpl(MethodImplOptions.Unmanaged), SuppressUnmanagedCodeSecurity]
+    public extern static int FormatSystemMessage(uint flags, void* source, uint code, uint languageId, char* err, int size, void* arguments);
 
-    [DllImport(@"C:\Windows\system32\KERNEL32.dll", CallingConvention = CallingConvention.Cdecl, EntryPoint = "LocalFree", SetLastError = true), MethodImpl(MethodImplOptions.Unmanaged), SuppressUnmanagedCodeSecurity]
+    [DllImport(@"C:\Windows\system32\KERNEL32.dll", CallingConvention = CallingConvention.StdCall, EntryPoint = "LocalFree", SetLastError = true), MethodImpl(MethodImplOptions.Unmanaged), SuppressUnmanagedCodeSecurity]
     public extern static void ReleaseLocalBuffer(sbyte* _Buf);
 
     [DllImport("*", CallingConvention = CallingConvention.Cdecl, EntryPoint = "?PF_EnableFilter@@YAHKPAX@Z", SetLastError = true), MethodImpl(MethodImplOptions.Unmanaged), SuppressUnmanagedCodeSecurity]
