@@ -1,4 +1,4 @@
-using b;
+using CrtImplementationDetails;
 using nfapi;
 using ProtocolFilters;
 using std;

@@ -2,9 +2,9 @@
 // image linked in. There is no native image behind this build, so the startup steps have nothing
 // to act on: the opaque types are empty, flags and counters are plain fields, and the steps do
 // nothing. It only lets Module1 compile and load; no job of the library runs through it.
-using b;
+using CrtImplementationDetails;
 
-namespace b
+namespace CrtImplementationDetails
 {
    internal static class Progress
    {
