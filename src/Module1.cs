@@ -314,12 +314,12 @@ internal unsafe static partial class Module1
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
-    internal static bool ShouldRunCleanup()
+    internal static bool NeedsInitialization()
     {
         bool shouldRun;
-        // Cleanup is chosen either when fc holds and bv is clear, or when fd holds, bx is clear
-        // and native startup has not begun.
-        if (fc() && !bv || fd() && !bx && __native_startup_state == __enative_startup_state.__uninitialized)
+        // Initialization is needed when the per-process part exists and is not initialized, or
+        // when the native part exists, is not initialized and native startup has not begun.
+        if (HasPerProcess() && !initializedPerProcess || HasNative() && !initializedNative && __native_startup_state == __enative_startup_state.__uninitialized)
         {
             shouldRun = true;
         }
@@ -366,12 +366,12 @@ internal unsafe static partial class Module1
         unloadState = Progress.State.Uninitialized;
     }
 
-    internal static void FailInitializeAppDomain(LanguageSupport* p)
+    internal static void InitializeDefaultAppDomain(LanguageSupport* p)
     {
         // The failure message is set before the step runs, so a throw inside it is reported with
         // this text.
         SetHandleTarget((NativeHandleBlock*)p, "The C++ module failed to load while attempting to initialize the default appdomain.\n");
-        ff();
+        InitializeDefaultAppDomainCore();
     }
 
     [DebuggerStepThrough]
@@ -391,19 +391,19 @@ internal unsafe static partial class Module1
     internal static int OnAppDomainExit(void* cookie)
     {
         _exit_callback();
-        // These flags are cleared after the exit callback runs, so ShouldRunCleanup will not
-        // select this domain again.
-        bv = false;
+        // These flags are cleared after the exit callback runs, so NeedsInitialization reports
+        // this domain as needing initialization again.
+        initializedPerProcess = false;
         // Native C runtime exit runs only if the flag says this domain started it. Afterward the
         // startup state is reset to uninitialized so a later load can start again.
-        if (cc)
+        if (startedNativeRuntime)
         {
             _cexit();
             __native_startup_state = __enative_startup_state.__uninitialized;
-            cc = false;
+            startedNativeRuntime = false;
         }
 
-        bx = false;
+        initializedNative = false;
         return 0;
     }
 
@@ -415,14 +415,14 @@ internal unsafe static partial class Module1
         // exchange lets only the first caller through, even if unload and exit events race.
         if (unloadRegistered != 0 && Interlocked.Exchange(ref exitGuard, 1) == 0)
         {
-            // bz counts users of the native module. The decrement is captured before the exit
-            // callback runs, so only the caller that drops it to zero performs the final teardown
-            // after the callback.
-            bool lastUser = Interlocked.Decrement(ref bz) == 0;
+            // moduleUserCount counts users of the native module. The decrement is captured before
+            // the exit callback runs, so only the caller that drops it to zero performs the final
+            // teardown after the callback.
+            bool lastUser = Interlocked.Decrement(ref moduleUserCount) == 0;
             _app_exit_callback();
             if (lastUser)
             {
-                fw();
+                FinalTeardown();
             }
         }
     }
@@ -435,11 +435,11 @@ internal unsafe static partial class Module1
         {
             // Undoes the increment taken during a failed load, using the same last-user rule as a
             // normal unload.
-            bool lastUser = Interlocked.Decrement(ref bz) == 0;
+            bool lastUser = Interlocked.Decrement(ref moduleUserCount) == 0;
             RunAppExitCallback();
             if (lastUser)
             {
-                fw();
+                FinalTeardown();
             }
         }
         catch (Exception ex)
@@ -467,23 +467,23 @@ internal unsafe static partial class Module1
             SetHandleTarget((NativeHandleBlock*)p, "The C++ module failed to load.\n");
             // The increment sits in a finally block of a constrained region, so it cannot be cut
             // off by a thread abort between the increment and setting counted; this keeps counted
-            // in step with bz.
+            // in step with moduleUserCount.
             RuntimeHelpers.PrepareConstrainedRegions();
             try
             {
             }
             finally
             {
-                Interlocked.Increment(ref bz);
+                Interlocked.Increment(ref moduleUserCount);
                 counted = true;
             }
 
-            ft(p);
+            RunLoadStages(p);
         }
         catch (Exception ex)
         {
-            // Rollback happens only when the increment really happened; otherwise bz would be
-            // decremented without a matching increment.
+            // Rollback happens only when the increment really happened; otherwise moduleUserCount
+            // would be decremented without a matching increment.
             if (counted)
             {
                 ReleaseAfterFailure(p, ex);
@@ -550,21 +550,21 @@ internal unsafe static partial class Module1
 
     internal static void RegisterAtExitCallback()
     {
-        _atexit_m_appdomain(&gk);
+        _atexit_m_appdomain(&OnExit);
     }
 
     [DebuggerStepThrough]
     [return: MarshalAs(UnmanagedType.U1)]
     internal static bool EnsureAtExitInitialized()
     {
-        if (!gi())
+        if (!IsAtExitInitialized())
         {
-            gh();
+            InitializeAtExit();
         }
 
         // The state is checked again after initializing, so the result reflects whether
         // initialization took effect.
-        return gi();
+        return IsAtExitInitialized();
     }
 
     [DebuggerStepThrough]
@@ -577,9 +577,9 @@ internal unsafe static partial class Module1
             // 128 bytes hold 32 entries of 4-byte encoded function pointers, which is why the
             // capacity is set to 32. Begin and end start equal, so the list starts empty.
             IntPtr buffer = Marshal.AllocHGlobal(128);
-            cj = (delegate*<void>*)_encode_pointer(buffer.ToPointer());
-            ck = cj;
-            ci = 32u;
+            __onexitbegin_m = (delegate*<void>*)_encode_pointer(buffer.ToPointer());
+            __onexitend_m = __onexitbegin_m;
+            __exit_list_size_m = 32u;
             // Returns 1 only when the atexit setup succeeded; otherwise 0 and the list pointers
             // are left untouched.
             initialized = 1;
@@ -750,7 +750,7 @@ internal unsafe static partial class Module1
 
     internal static void ReleaseBuffer(BufferHolder* @this)
     {
-        iq(@this);
+        ReleaseBufferContents(@this);
         // The buffer pointer at offset 4 is freed after the call above and then cleared, so a
         // second release sees null instead of a dangling pointer.
         delete(*(void**)((byte*)@this + 4));

@@ -55,29 +55,29 @@ internal unsafe static partial class Module1
    internal static uint __native_vcclrit_reason = uint.MaxValue;
    internal static __enative_startup_state __native_startup_state;
 
-   internal static bool bv;
-   internal static bool bx;
-   internal static bool cc;
-   internal static int bz;
-   internal static delegate*<void>* cj;
-   internal static delegate*<void>* ck;
-   internal static uint ci;
+   internal static bool initializedPerProcess;
+   internal static bool initializedNative;
+   internal static bool startedNativeRuntime;
+   internal static int moduleUserCount;
+   internal static delegate*<void>* __onexitbegin_m;
+   internal static delegate*<void>* __onexitend_m;
+   internal static uint __exit_list_size_m;
 
    static bool atExitInitialized;
 
    // No per-process or native part is linked in.
-   internal static bool fc() { return false; }
-   internal static bool fd() { return false; }
+   internal static bool HasPerProcess() { return false; }
+   internal static bool HasNative() { return false; }
 
-   internal static void ff() { }
-   internal static void ft(LanguageSupport* p) { }
-   internal static void fw() { }
+   internal static void InitializeDefaultAppDomainCore() { }
+   internal static void RunLoadStages(LanguageSupport* p) { }
+   internal static void FinalTeardown() { }
    internal static void _app_exit_callback() { }
    internal static void _exit_callback() { }
    internal static int _atexit_m_appdomain(delegate*<void> func) { return 0; }
-   internal static void gk() { }
-   internal static void iq(std.BufferHolder* @this) { }
+   internal static void OnExit() { }
+   internal static void ReleaseBufferContents(std.BufferHolder* @this) { }
 
-   internal static void gh() { atExitInitialized = true; }
-   internal static bool gi() { return atExitInitialized; }
+   internal static void InitializeAtExit() { atExitInitialized = true; }
+   internal static bool IsAtExitInitialized() { return atExitInitialized; }
 }
