@@ -258,45 +258,15 @@ internal unsafe static partial class Module1
     [return: MarshalAs(UnmanagedType.U1)]
     internal static bool IsNativeStartupPending()
     {
-        bool dllMainSet;
         // uint.MaxValue marks a reason that was never recorded. Without a DllMain reason, startup
         // is treated as pending.
-        if (__native_dllmain_reason == uint.MaxValue)
+        if (__native_dllmain_reason != uint.MaxValue)
         {
-            dllMainSet = false;
-        }
-        else
-        {
-            dllMainSet = true;
-        }
-
-        if (dllMainSet)
-        {
-            bool vcclritSet;
             if (__native_vcclrit_reason == uint.MaxValue)
             {
-                vcclritSet = false;
-            }
-            else
-            {
-                vcclritSet = true;
-            }
-
-            if (!vcclritSet)
-            {
-                bool pending;
                 // With a DllMain reason but no vcclrit reason, startup is pending unless the
                 // reason is 0 or 1.
-                if (__native_dllmain_reason != 1 && __native_dllmain_reason != 0)
-                {
-                    pending = true;
-                }
-                else
-                {
-                    pending = false;
-                }
-
-                return pending;
+                return __native_dllmain_reason != 1 && __native_dllmain_reason != 0;
             }
 
             // When both reasons are recorded, startup is reported as pending.
@@ -316,19 +286,9 @@ internal unsafe static partial class Module1
     [return: MarshalAs(UnmanagedType.U1)]
     internal static bool NeedsInitialization()
     {
-        bool shouldRun;
         // Initialization is needed when the per-process part exists and is not initialized, or
         // when the native part exists, is not initialized and native startup has not begun.
-        if (HasPerProcess() && !initializedPerProcess || HasNative() && !initializedNative && __native_startup_state == __enative_startup_state.__uninitialized)
-        {
-            shouldRun = true;
-        }
-        else
-        {
-            shouldRun = false;
-        }
-
-        return shouldRun;
+        return HasPerProcess() && !initializedPerProcess || HasNative() && !initializedNative && __native_startup_state == __enative_startup_state.__uninitialized;
     }
 
     internal static void ResetUnloadRegistration()
@@ -570,9 +530,8 @@ internal unsafe static partial class Module1
     [DebuggerStepThrough]
     internal static int _initatexit_m()
     {
-        bool result = true;
         int initialized = 0;
-        if (EnsureAtExitInitialized() == result)
+        if (EnsureAtExitInitialized())
         {
             // 128 bytes hold 32 entries of 4-byte encoded function pointers, which is why the
             // capacity is set to 32. Begin and end start equal, so the list starts empty.
@@ -591,8 +550,7 @@ internal unsafe static partial class Module1
     [DebuggerStepThrough]
     internal static int _initatexit_app_domain()
     {
-        bool expected = true;
-        if (EnsureAtExitInitialized() == expected)
+        if (EnsureAtExitInitialized())
         {
             IntPtr buffer = Marshal.AllocHGlobal(128);
             __onexitbegin_app_domain = (delegate*<void>*)_encode_pointer(buffer.ToPointer());
@@ -612,7 +570,7 @@ internal unsafe static partial class Module1
         // 0.
         if (value != 0u)
         {
-            return (ValueType)GCHandle.FromIntPtr(new IntPtr(value));
+            return GCHandle.FromIntPtr(new IntPtr(value));
         }
 
         return null;
