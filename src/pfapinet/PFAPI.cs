@@ -263,7 +263,7 @@ namespace pfapinet
             return new PFObjectImpl(ProtocolFilters.ProtocolFilters.PFObject_create((ProtocolFilters._PF_ObjectType)type, nStreams));
         }
 
-        protected virtual void Dispose(bool t)
+        protected virtual void Dispose(bool disposing)
         {
         }
 
@@ -303,9 +303,9 @@ namespace pfapinet
         /// Both branches call free() and then the base Dispose. Only the flag passed to the base
         /// differs.
         /// </summary>
-        protected override void Dispose(bool t)
+        protected override void Dispose(bool disposing)
         {
-            if (t)
+            if (disposing)
             {
                 // The try/finally makes sure the base Dispose still runs if free() throws.
                 try
